@@ -11,7 +11,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Sliced = 1 }
+        public enum Type { Sliced }
         public Sprite sprite;
         public Type type;
     }
@@ -70,7 +70,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ScaleWithScreenSize = 1 }
+        public enum ScaleMode { ScaleWithScreenSize }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution;
     }
@@ -79,7 +79,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : MonoBehaviour
     {
-        public enum Constraint { FixedColumnCount = 1 }
+        public enum Constraint { FixedColumnCount }
         public Vector2 cellSize, spacing;
         public Constraint constraint;
         public int constraintCount;

@@ -270,7 +270,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { Escape = 27, F6 = 287 }
+    public enum KeyCode { Escape, F6 }
 
     public static class Input
     {
@@ -310,11 +310,11 @@ namespace UnityEngine
 
     public class Sprite : Object { }
 
-    public enum TextAnchor { UpperCenter = 1, MiddleCenter = 4 }
+    public enum TextAnchor { UpperCenter, MiddleCenter }
 
     public enum RenderMode { ScreenSpaceOverlay }
 
-    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 }
 
     public class Texture : Object
     {
