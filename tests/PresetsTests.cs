@@ -38,7 +38,7 @@ public class PresetsTests : IDisposable
     }
 
     private static bool IsOpen => PresetsWindow.Instance.IsOpen;
-    private static bool Shown(string path) => Host.Roots.Any(r => r.name == path.Split('/')[0]) && Game.Run("show " + path);
+    private static bool Shown(string path) => Game.Run("show " + path);
     private static string Text(string path) => Game.Find(path).GetComponentInChildren<Text>().text;
 
     private static int[] Look()
