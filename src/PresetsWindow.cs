@@ -309,8 +309,7 @@ namespace PeakPresets
 
             Button nameButton = nameGo.AddComponent<Button>();
             nameButton.transition = Selectable.Transition.None;
-            int capturedIndex = index;
-            nameButton.onClick.AddListener(() => StartRename(capturedIndex));
+            nameButton.onClick.AddListener(() => StartRename(index));
 
             GameObject inputGo = new GameObject("NameInput", typeof(RectTransform));
             inputGo.transform.SetParent(root.transform, false);
@@ -333,15 +332,15 @@ namespace PeakPresets
             ui.nameInput = inputGo.AddComponent<InputField>();
             ui.nameInput.textComponent = inputText;
             ui.nameInput.characterLimit = NameCharLimit;
-            ui.nameInput.onEndEdit.AddListener((string val) => EndRename(capturedIndex, val));
+            ui.nameInput.onEndEdit.AddListener((string val) => EndRename(index, val));
             inputGo.SetActive(false);
 
             ui.saveButton = CreateSmallButton(root.transform, "SaveBtn", Loc.T("Сейв", "Save"), new Color(0.2f, 0.55f, 0.85f), new Vector2(0f, 0f), new Vector2(0.5f, 0.19f));
-            ui.saveButton.onClick.AddListener(() => OnSaveClicked(capturedIndex));
+            ui.saveButton.onClick.AddListener(() => OnSaveClicked(index));
             ui.saveText = ui.saveButton.GetComponentInChildren<Text>();
 
             ui.loadButton = CreateSmallButton(root.transform, "LoadBtn", Loc.T("Луд", "Load"), new Color(0.2f, 0.7f, 0.35f), new Vector2(0.5f, 0f), new Vector2(1f, 0.19f));
-            ui.loadButton.onClick.AddListener(() => OnLoadClicked(capturedIndex));
+            ui.loadButton.onClick.AddListener(() => OnLoadClicked(index));
             ui.loadText = ui.loadButton.GetComponentInChildren<Text>();
 
             return ui;
