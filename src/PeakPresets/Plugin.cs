@@ -177,7 +177,7 @@ public static class PassportButtonInjector
     }
 }
 
-[BepInPlugin("valberel.peak.presets", "PeakPresets", "1.0.0")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 public class Plugin : BaseUnityPlugin
 {
     public const string PluginGuid = "valberel.peak.presets";
